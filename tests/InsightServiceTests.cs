@@ -1,0 +1,140 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Rem.InsightService;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The upload server stand-in, on a free port of 127.0.0.1, for the tests of one class.
+    /// </summary>
+    public sealed class TaasServerFixture : IDisposable
+    {
+        public readonly string Url;
+        public readonly string UploadFolder = Collector.NewFolder();
+        private readonly Process mServer;
+
+        public TaasServerFixture()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            mServer = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaasServer.exe"),
+                $"{port} tester secret \"{UploadFolder}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            mServer.StandardOutput.ReadLine();
+            Url = $"http://127.0.0.1:{port}/";
+        }
+
+        public void Dispose()
+        {
+            mServer.Kill();
+            mServer.Dispose();
+        }
+    }
+
+    public class InsightServiceTests : IClassFixture<TaasServerFixture>
+    {
+        private readonly TaasServerFixture mServer;
+
+        public InsightServiceTests(TaasServerFixture server)
+        {
+            mServer = server;
+        }
+
+        private TaasUser SignedIn()
+        {
+            TaasUser user = new TaasUser(mServer.Url, "tester", "secret");
+            Assert.Equal(200, user.IsLegalAgreed(out bool _, out string _));
+            return user;
+        }
+
+        private static string NewFile(int size)
+        {
+            byte[] data = new byte[size];
+            new Random(size).NextBytes(data);
+            string path = Path.Combine(Collector.NewFolder(), "upload-" + size + ".bin");
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        [Fact]
+        public void LegalTermsAreReadAndAgreed()
+        {
+            TaasUser user = new TaasUser(mServer.Url, "tester", "secret");
+            Assert.Contains("diagnose", user.HtmlLegalTerms);
+
+            Assert.Equal(200, user.IsLegalAgreed(out bool agreed, out string _));
+            Assert.False(agreed);
+            Assert.Equal(200, user.SetLegalAgreed(true, "text", out string _));
+            user.IsLegalAgreed(out agreed, out string _);
+            Assert.True(agreed);
+
+            user.SetLegalAgreed(false, "text", out string _);
+            user.IsLegalAgreed(out agreed, out string _);
+            Assert.False(agreed);
+        }
+
+        [Fact]
+        public void AWrongPasswordIsRefused()
+        {
+            TaasUser user = new TaasUser(mServer.Url, "tester", "wrong");
+            Assert.Equal(401, user.IsLegalAgreed(out bool agreed, out string _));
+            Assert.False(agreed);
+        }
+
+        [Fact]
+        public void CompactUploadStoresTheFile()
+        {
+            TaasUploader uploader = new TaasUploader(SignedIn().GetAuthCookies(), mServer.Url);
+            string file = NewFile(5000);
+
+            Assert.True(uploader.CompactUpload(file, "Product", "1.0", "a description", "SR1", out string txnId));
+            Assert.Equal(36, txnId.Length);
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(mServer.UploadFolder, Path.GetFileName(file))));
+
+            Assert.False(uploader.CompactUpload(file + ".missing", "Product", "1.0", "", "SR1", out txnId));
+            Assert.Equal("File doesn't exist.", uploader.ErrorMessage);
+        }
+
+        [Fact]
+        public void StartUploadSendsTheFileInChunks()
+        {
+            TaasUploader uploader = new TaasUploader(SignedIn().GetAuthCookies(), mServer.Url);
+            string file = NewFile(3 * 262144 + 1000);
+
+            uploader.StartUpload(file, "Product", "1.0", "a description", "SR1");
+            for (int i = 0; i < 300 && uploader.Status != UPLOADSTATUS.STATUS_COMPLETE && uploader.Status != UPLOADSTATUS.STATUS_FATAL; i++)
+                Thread.Sleep(100);
+
+            Assert.Equal(UPLOADSTATUS.STATUS_COMPLETE, uploader.Status);
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(mServer.UploadFolder, Path.GetFileName(file))));
+        }
+    }
+
+    public class DataPointCollectionTests
+    {
+        [Fact]
+        public void SetErrorFinishesAStartedStepOnly()
+        {
+            DataPointCollection step = new DataPointCollection();
+            step.SetError("too early");
+            Assert.Equal(("N/A", null), (step.Status, step.ErrorMsg));
+
+            step.Start("Logs");
+            Assert.Equal(("OK", "Logs"), (step.Status, step.DataPath));
+            step.SetError("failed");
+            Assert.Equal(("ERROR", "failed"), (step.Status, step.ErrorMsg));
+            step.SetError("again");
+            Assert.Equal("failed", step.ErrorMsg);
+
+            step.Reset();
+            Assert.Equal("N/A", step.Status);
+        }
+    }
+}
