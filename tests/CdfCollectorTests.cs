@@ -55,7 +55,7 @@ namespace Tests
             string ctl = WriteCtl(dir, "GUID Name\n");
             string session = "CollectorTest-" + Guid.NewGuid().ToString("N");
 
-            Assert.Contains("is 0", Collector.Launch("CdfCollector.exe", $"/start /session:{session} /output:\"{dir}/trace.etl\" /ctl:\"{ctl}\""));
+            Assert.Contains("is 0", Collector.Launch("CdfCollector.exe", $"/start /session {session} /level 3 /output:\"{dir}/trace.etl\" /ctl:\"{ctl}\""));
             Assert.Null(Collector.RegisteredSession(session));
         }
 

@@ -115,6 +115,18 @@ namespace Tests
             Assert.Equal(UPLOADSTATUS.STATUS_COMPLETE, uploader.Status);
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(mServer.UploadFolder, Path.GetFileName(file))));
         }
+
+        [Fact]
+        public void StartUploadWithoutSignInFails()
+        {
+            TaasUploader uploader = new TaasUploader(new CookieContainer(), mServer.Url);
+
+            uploader.StartUpload(NewFile(1000), "Product", "1.0", "a description", "SR1");
+            for (int i = 0; i < 100 && uploader.Status == UPLOADSTATUS.STATUS_RUNNING; i++)
+                Thread.Sleep(100);
+
+            Assert.Equal(UPLOADSTATUS.STATUS_FATAL, uploader.Status);
+        }
     }
 
     public class DataPointCollectionTests
@@ -135,6 +147,16 @@ namespace Tests
 
             step.Reset();
             Assert.Equal("N/A", step.Status);
+        }
+
+        [Fact]
+        public void ResetOfARunningStepLetsStartRestartIt()
+        {
+            DataPointCollection step = new DataPointCollection("Logs", true);
+            step.Reset();
+            Assert.Equal("N/A", step.Status);
+            step.Start();
+            Assert.Equal("OK", step.Status);
         }
     }
 }

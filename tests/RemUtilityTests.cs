@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using Logging;
 using Rem.BusinessLogic;
 using Xunit;
 
@@ -80,6 +82,22 @@ namespace Tests
             {
                 Environment.SetEnvironmentVariable("ProgramW6432", saved);
             }
+        }
+
+        [Fact]
+        public void IncidentLogFormatsOnlyWithArguments()
+        {
+            string marker = Guid.NewGuid().ToString();
+            IncidentLog.AddInfo("Tests", marker + " {not a format}");
+            IncidentLog.AddError("Tests", marker + " value {0}", 42);
+
+            // Other tests log meanwhile, so the file is read without locking them out.
+            string log;
+            using (var reader = new StreamReader(new FileStream(Path.Combine(Path.GetTempPath(), "IncidentLog.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                log = reader.ReadToEnd();
+            string[] lines = log.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Contains(marker)).ToArray();
+            Assert.EndsWith("INFO\tTests\t" + marker + " {not a format}", lines[0]);
+            Assert.EndsWith("ERROR\tTests\t" + marker + " value 42", lines[1]);
         }
     }
 }

@@ -109,6 +109,7 @@ namespace Rem.InsightService
             Status = "N/A";
             ErrorMsg = "";
             Duration = 0;
+            mStarted = false;
         }
 
         /// <summary>
