@@ -10,19 +10,12 @@ namespace Tests
     /// </summary>
     static class Collector
     {
-        public static readonly string RepositoryRoot = FindRepositoryRoot();
-
         static Collector()
         {
-            Environment.SetEnvironmentVariable("SYSTEMROOT", Path.Combine(RepositoryRoot, "stubs", "logman", "bin"));
-        }
-
-        static string FindRepositoryRoot()
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "Rem.slnx")))
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            return dir;
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Rem.slnx")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            Environment.SetEnvironmentVariable("SYSTEMROOT", Path.Combine(root, "stubs", "logman", "bin"));
         }
 
         /// <summary>
