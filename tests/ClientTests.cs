@@ -133,7 +133,8 @@ namespace Tests
             Assert.Equal(1, CtxRegistry.GetValue(Registry.LocalMachine, ReceiverTrace.CITRIXKEYNAME, ReceiverTrace.APPRCVRTRACEVALUENAME));
             Assert.True(trace.AppReceiverTrace);
 
-            Assert.Equal("", trace.GetAuthManagerTraceSettings().LoggingMode);
+            CtxRegistry.SetValue(Registry.LocalMachine, ReceiverTrace.AUTHMGRKEYNAME, ReceiverTrace.AUTHMGRTRACEVALUENAME, "False", RegistryValueKind.String);
+            Assert.Equal("Normal", trace.GetAuthManagerTraceSettings().LoggingMode);
             trace.SetAuthManagerTraceSettings(new AuthManagerTraceSettings { Tracing = true, SdkTracing = false, LoggingMode = "Secure" });
             Assert.Equal("True", CtxRegistry.GetValue(Registry.LocalMachine, ReceiverTrace.AUTHMGRKEYNAME, ReceiverTrace.AUTHMGRTRACEVALUENAME));
             AuthManagerTraceSettings authManager = trace.GetAuthManagerTraceSettings();

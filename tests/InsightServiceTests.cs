@@ -18,17 +18,25 @@ namespace Tests
         public readonly string UploadFolder = Collector.NewFolder();
         private readonly Process mServer;
 
-        public TaasServerFixture()
+        public TaasServerFixture() : this(FreePort())
+        {
+        }
+
+        internal TaasServerFixture(int port)
+        {
+            mServer = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaasServer.exe"),
+                $"{port} tester secret \"{UploadFolder}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            mServer.StandardOutput.ReadLine();
+            Url = $"http://127.0.0.1:{port}/";
+        }
+
+        public static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-
-            mServer = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaasServer.exe"),
-                $"{port} tester secret \"{UploadFolder}\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            mServer.StandardOutput.ReadLine();
-            Url = $"http://127.0.0.1:{port}/";
+            return port;
         }
 
         public void Dispose()
@@ -89,12 +97,23 @@ namespace Tests
         }
 
         [Fact]
+        public void SignInIsTriedAgainAfterAFailedFirstRequest()
+        {
+            int port = TaasServerFixture.FreePort();
+            TaasUser user = new TaasUser($"http://127.0.0.1:{port}/", "tester", "secret");
+            Assert.NotEqual(200, user.IsLegalAgreed(out bool _, out string _));
+
+            using (new TaasServerFixture(port))
+                Assert.Equal(200, user.IsLegalAgreed(out bool _, out string _));
+        }
+
+        [Fact]
         public void CompactUploadStoresTheFile()
         {
             TaasUploader uploader = new TaasUploader(SignedIn().GetAuthCookies(), mServer.Url);
             string file = NewFile(5000);
 
-            Assert.True(uploader.CompactUpload(file, "Product", "1.0", "a description", "SR1", out string txnId));
+            Assert.True(uploader.CompactUpload(file, "Product", "1.0", "logs & traces", "SR1", out string txnId));
             Assert.Equal(36, txnId.Length);
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(mServer.UploadFolder, Path.GetFileName(file))));
 
@@ -114,6 +133,24 @@ namespace Tests
 
             Assert.Equal(UPLOADSTATUS.STATUS_COMPLETE, uploader.Status);
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(mServer.UploadFolder, Path.GetFileName(file))));
+        }
+
+        [Fact]
+        public void StopUploadCancelsARunningUpload()
+        {
+            TaasUploader uploader = new TaasUploader(SignedIn().GetAuthCookies(), mServer.Url);
+
+            uploader.StartUpload(NewFile(20 * 262144), "Product", "1.0", "a description", "SR1");
+            // Progress is -1 until the first chunk is on its way, so the next ones follow the stop.
+            for (int i = 0; i < 10000 && uploader.Progress < 0; i++)
+                Thread.Sleep(1);
+            uploader.StopUpload();
+            for (int i = 0; i < 100 && uploader.Status != UPLOADSTATUS.STATUS_CANCELLED; i++)
+                Thread.Sleep(100);
+            // Chunks still on their way when the upload was cancelled fail after it.
+            Thread.Sleep(2000);
+
+            Assert.Equal(UPLOADSTATUS.STATUS_CANCELLED, uploader.Status);
         }
 
         [Fact]

@@ -231,8 +231,10 @@ namespace Rem.InsightService
             string encodedData = System.Convert.ToBase64String(data);
 
             // Create Xml Request
-            string requestXml = String.Format(TaasCompactUploadManifestTemplate, UPLOADCLASS, productName, version, data.Length, m_fileName, srn, description, encodedData, md5Hash);
-            byte[] requestData = System.Text.Encoding.ASCII.GetBytes(requestXml);
+            string requestXml = String.Format(TaasCompactUploadManifestTemplate, UPLOADCLASS, System.Security.SecurityElement.Escape(productName),
+                System.Security.SecurityElement.Escape(version), data.Length, System.Security.SecurityElement.Escape(m_fileName),
+                System.Security.SecurityElement.Escape(srn), System.Security.SecurityElement.Escape(description), encodedData, md5Hash);
+            byte[] requestData = System.Text.Encoding.UTF8.GetBytes(requestXml);
 
             string url = m_taasURL + "api/uploads/";
 
@@ -512,7 +514,7 @@ namespace Rem.InsightService
                             }
                             else {
                                 errorChunks.Enqueue(idx);
-                                Status = UPLOADSTATUS.STATUS_ERROR;
+                                UpdateStatus(UPLOADSTATUS.STATUS_ERROR);
                             }
                             Logging.IncidentLog.AddError(MethodBase.GetCurrentMethod().Name,
                                 "Error! StatusCode: {0}, Response: {1}, Chunk ID: {2}", status.ToString(), response, idx);
@@ -594,6 +596,9 @@ namespace Rem.InsightService
 		{
 			lock(this)
 			{
+                // A failed request doesn't reopen an upload that is already aborted or cancelled.
+                if (status == UPLOADSTATUS.STATUS_ERROR && (Status == UPLOADSTATUS.STATUS_FATAL || Status == UPLOADSTATUS.STATUS_CANCELLED))
+                    return;
                 if (!string.IsNullOrEmpty(errorMessage))
                 {
                     ErrorMessage = errorMessage;

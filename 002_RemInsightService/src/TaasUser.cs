@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Cache;
+using System.Text;
 using System.Web;
 using Rem.BusinessLogic;
 
@@ -155,21 +156,21 @@ namespace Rem.InsightService
         {
             try
             {
-                HttpWebRequest request;
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
+                byte[] credentials = null;
                 if (authCookies == null)
                 {
-                    authCookies = new CookieContainer();
-
-                    request = WebRequest.Create(url + ((url.IndexOf("?") > 0) ? "&" : "?")
-                        + "taasObrotroUser=" + HttpUtility.UrlEncode(userName)
-                        + "&taasObrotroPassword=" + HttpUtility.UrlEncode(password)) as HttpWebRequest;
+                    // The credentials go in a form body, out of the URL that servers and proxies log.
+                    credentials = Encoding.UTF8.GetBytes("taasObrotroUser=" + HttpUtility.UrlEncode(userName)
+                        + "&taasObrotroPassword=" + HttpUtility.UrlEncode(password));
+                    request.ContentType = "application/x-www-form-urlencoded";
                 }
-                else
-                {
-                    request = WebRequest.Create(url) as HttpWebRequest;
-                }
-                request.CookieContainer = authCookies;
-                return WebRequestHelper.SendWebRequest(request, null, 0, out response);
+                // The cookies are kept only once a request succeeds, so a failed sign-in is tried again.
+                request.CookieContainer = authCookies ?? new CookieContainer();
+                int retVal = WebRequestHelper.SendWebRequest(request, credentials, credentials == null ? 0 : credentials.Length, out response);
+                if (retVal == 200)
+                    authCookies = request.CookieContainer;
+                return retVal;
             }
             catch (Exception ex)
             {

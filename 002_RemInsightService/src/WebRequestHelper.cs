@@ -12,6 +12,7 @@ namespace Rem.InsightService
     {
         public static void SetCertificateValidationCheck()
         {
+            ServicePointManager.ServerCertificateValidationCallback -= ValidateServerCertificate;
             ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
         }
 

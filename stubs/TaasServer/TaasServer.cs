@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Web;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
@@ -66,9 +67,19 @@ static class TaasServer
     static string Handle(HttpListenerRequest request, HttpListenerResponse response, ref int status)
     {
         var query = request.QueryString;
-        if (query["taasObrotroUser"] != null || query["taasObrotroPassword"] != null)
+        byte[] data;
+        using (MemoryStream body = new MemoryStream())
         {
-            if (query["taasObrotroUser"] != User || query["taasObrotroPassword"] != Password)
+            request.InputStream.CopyTo(body);
+            data = body.ToArray();
+        }
+
+        // Sign-in takes the user and password from a form body only.
+        var form = request.ContentType == "application/x-www-form-urlencoded"
+            ? HttpUtility.ParseQueryString(Encoding.UTF8.GetString(data)) : new System.Collections.Specialized.NameValueCollection();
+        if (form["taasObrotroUser"] != null || form["taasObrotroPassword"] != null)
+        {
+            if (form["taasObrotroUser"] != User || form["taasObrotroPassword"] != Password)
                 return Unauthorized(ref status);
             string session = Guid.NewGuid().ToString();
             Sessions.Add(session);
@@ -77,13 +88,6 @@ static class TaasServer
         else if (request.Cookies["taasSession"] == null || !Sessions.Contains(request.Cookies["taasSession"].Value))
         {
             return Unauthorized(ref status);
-        }
-
-        byte[] data;
-        using (MemoryStream body = new MemoryStream())
-        {
-            request.InputStream.CopyTo(body);
-            data = body.ToArray();
         }
 
         switch (request.Url.AbsolutePath)
@@ -125,7 +129,7 @@ static class TaasServer
 
     static string CompactUpload(byte[] data)
     {
-        XElement request = XElement.Parse(Encoding.ASCII.GetString(data));
+        XElement request = XElement.Parse(Encoding.UTF8.GetString(data));
         XElement manifest = request.Element("UploadManifest");
         XElement chunk = request.Element("UploadChunk");
         byte[] file = Convert.FromBase64String(chunk.Element("data").Value);

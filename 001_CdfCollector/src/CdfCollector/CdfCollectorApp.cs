@@ -105,12 +105,12 @@ namespace CdfCollector
                 string sessionName = commandLine.GetValue("session");
                 string outputFilePath = commandLine.GetValue("output");
                 string ctlFilePath = commandLine.GetValue("ctl");
-                // Missing values default to level 5 and 100 MB; a non-numeric value throws
-                // FormatException and ends the program unhandled.
-                Int16 traceLevel = Convert.ToInt16(commandLine.GetValue("level") ?? "5");
-                Int32 logSize = Convert.ToInt32(commandLine.GetValue("size") ?? "100");
+                // Missing values default to level 5 and 100 MB; a value that is not a number of
+                // that size is refused as an invalid parameter.
+                bool numbersValid = Int16.TryParse(commandLine.GetValue("level") ?? "5", out Int16 traceLevel);
+                numbersValid &= Int32.TryParse(commandLine.GetValue("size") ?? "100", out Int32 logSize);
 
-                if (!string.IsNullOrEmpty(sessionName) && !string.IsNullOrEmpty(outputFilePath) && !string.IsNullOrEmpty(ctlFilePath))
+                if (numbersValid && !string.IsNullOrEmpty(sessionName) && !string.IsNullOrEmpty(outputFilePath) && !string.IsNullOrEmpty(ctlFilePath))
                 { 
                     // start the trace collection
                     CdfTracer cdfCollector = new CdfTracer(outputFilePath, sessionName, ctlFilePath, traceLevel, logSize);

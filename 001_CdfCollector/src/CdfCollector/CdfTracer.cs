@@ -99,6 +99,8 @@ namespace CdfCollector
                     }
                 }
             }
+            if (regRootkey != null)
+                regRootkey.Close();
             return runningTrace;
         }
 

@@ -234,10 +234,8 @@ namespace Rem.BusinessLogic
                 }
 
                 object logMode = CtxRegistry.GetValue(mRegHive, AUTHMGRKEYNAME, AUTHMGRLOGMODEVALUENAME);
-                // A missing LoggingMode value replaces the "Normal" default set above with an
-                // empty string, so "Normal" survives only if an exception is thrown before this
-                // line.
-                traceSettings.LoggingMode = logMode != null ? logMode.ToString() : "";
+                // A missing LoggingMode value keeps the "Normal" default set above.
+                traceSettings.LoggingMode = logMode != null ? logMode.ToString() : traceSettings.LoggingMode;
 
                 // TraceDir is always the per-user local folder. No registry value is read for it
                 // here, unlike the self-service settings.
@@ -433,11 +431,10 @@ namespace Rem.BusinessLogic
                 //read ctl files from receiver
                 foreach (var kvp in LogCollectorUtils.ReadCtxCtlFile(LogCollectorUtils.GetReceiverTraceProvidersCtlFilePath()))
                 {
-                    // Providers are de-duplicated by GUID, not by name, so the same GUID listed in
-                    // both files is written once and the HDX entry wins. A different GUID under a
-                    // name already present would make Add throw ArgumentException, which escapes
-                    // this method and is caught only by Start's handler.
-                    if (!existingProviders.ContainsValue(kvp.Value))
+                    // Providers are de-duplicated by GUID and by name, so the same GUID or name
+                    // listed in both files is written once and the HDX entry wins, as the
+                    // collector's reader keeps the first of a name.
+                    if (!existingProviders.ContainsValue(kvp.Value) && !existingProviders.ContainsKey(kvp.Key))
                     {
                         existingProviders.Add(kvp.Key, kvp.Value);
                     }

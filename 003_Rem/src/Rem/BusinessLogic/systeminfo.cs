@@ -154,7 +154,7 @@ namespace Rem.BusinessLogic
             // Stays null rather than an empty array when no drives are found.
             FileSystemInfo[] retVal = null;
             // DriveFormat throws IOException for a drive that is not ready, such as an empty
-            // optical drive, and that ends the whole call.
+            // optical drive, so such a drive is reported as "Not Ready".
             DriveInfo[] drives = DriveInfo.GetDrives();
 
             if (drives != null && drives.Length > 0)
@@ -164,7 +164,7 @@ namespace Rem.BusinessLogic
                 {
                     retVal[i] = new FileSystemInfo();
                     retVal[i].DriveLetter = drives[i].Name;
-                    retVal[i].FileSystem = drives[i].DriveFormat;
+                    retVal[i].FileSystem = drives[i].IsReady ? drives[i].DriveFormat : "Not Ready";
                 }
             }
 
