@@ -125,7 +125,7 @@ namespace Rem.BusinessLogic
 
                     // DeviceName can carry trailing NUL characters, so the name is cut at the
                     // first one.
-                    int screenNull = screens[i].DeviceName.CustomIndexOf("\0", System.StringComparison.Ordinal);
+                    int screenNull = screens[i].DeviceName.IndexOf("\0", System.StringComparison.Ordinal);
 
                     if (screenNull == -1)
                     {
