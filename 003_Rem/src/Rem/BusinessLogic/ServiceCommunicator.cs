@@ -93,7 +93,7 @@ namespace Rem.BusinessLogic
             {
                 // Matches the exact service name with case sensitivity, and only the Running state
                 // counts; a service that is starting gives false.
-                return ServiceController.GetServices().Any(s => s.ServiceName == "CWAUpdaterService" && s.Status == ServiceControllerStatus.Running);
+                return ServiceController.GetServices().Any(s => s.ServiceName == Constants.UpdaterServiceName && s.Status == ServiceControllerStatus.Running);
             }
             catch (Exception ex)
             {
