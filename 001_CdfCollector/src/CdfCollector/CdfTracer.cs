@@ -294,10 +294,8 @@ namespace CdfCollector
                     return false;
                 }
 
-                Dictionary<string, Guid> guidCtlMap = new Dictionary<string, Guid>();
-
                 // read the ctl file
-                guidCtlMap = ReadCtxCtlFile();
+                Dictionary<string, Guid> guidCtlMap = ReadCtxCtlFile();
                 if (guidCtlMap.Count == 0)
                 {
                     Utility.TraceError(MethodBase.GetCurrentMethod().Name, "Number of Trace Provider module detected in CTL file is 0");

@@ -43,8 +43,7 @@ namespace Rem.BusinessLogic
         {
             // Gives the folder, not the file path, so the collector path below is built next to
             // the running executable.
-            string location = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            return location;
+            return Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         }
 
         /// <summary>
@@ -53,8 +52,7 @@ namespace Rem.BusinessLogic
         public static string GetCdfCollectorPath()
         {
             // Only builds the path; the file is not checked for existence here.
-            string location = Path.Combine(GetEntryAssemblyLocation(), "CdfCollector.exe");
-            return location;
+            return Path.Combine(GetEntryAssemblyLocation(), "CdfCollector.exe");
         }
 
         /// <summary>
